@@ -64,7 +64,7 @@ namespace solverel.Tests
         }
 
         [Fact]
-        public void GetConfigReadsTheFirstAddAndIsEmptyWithoutIt()
+        public void GetConfigReadsANestedAddAndIsEmptyWithoutIt()
         {
             clsCommon.configXml = "";
             Assert.Equal("", common.getConfig("SITE"));
