@@ -45,7 +45,6 @@ namespace solverel
 
         internal string getConfig(string ConFigKey)
         {
-            string _descendant = "descendant::";
             string rStr = string.Empty;
             try
             {
@@ -65,7 +64,6 @@ namespace solverel
 
         internal string getUpdateItem(string UpdateItem)
         {
-            string _descendant = "descendant::";
             string rStr = string.Empty;
             try
             {
