@@ -108,7 +108,7 @@ namespace solverel
             string rStr = string.Empty;            
             if (node.Attributes[attr] != null)
             {
-                rStr = node.Attributes[attr].Value.ToString();
+                rStr = node.Attributes[attr].Value;
             }            
             return rStr;
         }
@@ -157,8 +157,7 @@ namespace solverel
                     +ex.ToString(), ServerUri);
 
             }
-            string result = rtnHtml.Trim();
-            return result;
+            return rtnHtml.Trim();
         }
 
         internal bool createPath(string path)
