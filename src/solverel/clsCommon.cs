@@ -43,21 +43,21 @@ namespace solverel
             return sr.ReadToEnd();
         }
 
-        internal string getConfig(string ConFigKey)
+        internal string getConfig(string ConfigKey)
         {
             string rStr = string.Empty;
             try
             {
                 if (configXml == null || configXml.Equals(""))return string.Empty;
                 doc_root _doc_root = this.getDocRoot(configXml);
-                String xPath = string.Format("{0}add[@key='{1}']", _descendant, ConFigKey);
+                String xPath = string.Format("{0}add[@key='{1}']", _descendant, ConfigKey);
                 XmlNode node = _doc_root.root.SelectSingleNode(xPath);
                 if (node != null)
                     rStr = this.getNodeAttVal(node, "value");
             }
             catch (Exception ex)
             {
-                MessageBox.Show("getConfig 오류\r" + ex.ToString(), string.Format("getConfig({0})",ConFigKey));
+                MessageBox.Show("getConfig 오류\r" + ex.ToString(), string.Format("getConfig({0})",ConfigKey));
             }
             return rStr;
         }
